@@ -425,9 +425,9 @@ namespace Yz_ImageEffect
 
             // rh x rw float kernel that starts at zero. The anti-diagonal line of weight 1/size
             // turns each dot into a short slanted streak.
-            Mat kernel = new Mat(rh, rw, MatType.CV_32FC1, 0);
+            Mat kernel = new Mat(rh, rw, MatType.CV_32FC1, new Scalar(0));
 
-            Cv2.Line(kernel, rw-1, 0, 0, rh-1, 1.0/size, 1);
+            Cv2.Line(kernel, rw-1, 0, 0, rh-1, new Scalar(1.0/size), 1);
 
             Mat dst = new Mat();
             Cv2.Filter2D(result, dst, MatType.CV_8UC1, kernel, null, 0, BorderTypes.Reflect101);
@@ -445,7 +445,7 @@ namespace Yz_ImageEffect
             {
                 case 2:
                     //トーン定規的
-                    mat = new Mat(120, 120, MatType.CV_8UC1, 255);
+                    mat = new Mat(120, 120, MatType.CV_8UC1, new Scalar(255));
                     // Diagonal lines every 4 px across a 120 px white tile. The loop runs to 240
                     // so the lines also reach the lower-right half.
                     for (int i = 0; i < 120 + 120; i = i + 4)

@@ -132,7 +132,7 @@ public class PencilSketchFilter {
 			maxHeight = Math.Min(maxHeight, ay);
 			SetSize(ref be, ref bf, maxWidth, maxHeight);
 		} else {
-			Scalar col = 0;
+			Scalar col = new Scalar(0);
 			switch (opt.mode) {
 			case 0:
 			case 1:
@@ -173,9 +173,9 @@ public class PencilSketchFilter {
 		if(opt.mode == 2) {
 			// A 120x120 tile of diagonal lines every 4 pixels, tiled past the frame size and then
 			// cropped to be x bf for screen tone.
-			dots = new Mat(120, 120, MatType.CV_8UC1, 255);
+			dots = new Mat(120, 120, MatType.CV_8UC1, new Scalar(255));
 			for(int i=0; i < 240; i+=4 ){
-				Cv2.Line(dots, i, 0, 0, i, 0);
+				Cv2.Line(dots, i, 0, 0, i, new Scalar(0));
 			}
 			dots2 = dots.Clone();
 			int h = (int)Math.Ceiling(((double)bf / 120.0));
@@ -480,6 +480,7 @@ public class PencilSketchFilter {
 					if(opt.outputStdout != true) {
 						scene.Image = test;
 						System.Windows.Forms.Application.DoEvents();
+						Cv2.WaitKey(1);
 						DateTime en = DateTime.Now;
 					} else {
 						// Writes the full composed background as raw frames of ax*ay*3 bytes, not
@@ -1123,7 +1124,7 @@ public class PencilSketchFilter {
 		// Draws a diagonal line of weight 1/size as the kernel; with size 20 across a 20-row
 		// kernel the weights sum to about 1, so each dot smears into a stroke of similar total
 		// brightness.
-		Cv2.Line(effect, rw - 1, 0, 0, rh - 1, 1 / (double)size);
+		Cv2.Line(effect, rw - 1, 0, 0, rh - 1, new Scalar(1 / (double)size));
 		Cv2.Filter2D(dst, dst2, MatType.CV_8UC1, effect);
 		return dst2;
 	}
