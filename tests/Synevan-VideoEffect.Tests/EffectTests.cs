@@ -13,7 +13,7 @@ public class EffectTests
     static byte[] Frame()
     {
         var m = Filter.Bands(W, H, Filter.Grey(40), Filter.Grey(0), Filter.Grey(220));
-        for (int x = 21; x < 42; x++) m.Col(x).SetTo(Filter.Grey(100 + (x - 21) * 30 / 20));
+        for (int x = 21; x < 42; x++) Cv2.Line(m, x, 0, x, H - 1, Filter.Grey(100 + (x - 21) * 30 / 20));
         return Filter.Raw(m);
     }
 
