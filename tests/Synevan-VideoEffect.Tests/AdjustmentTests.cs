@@ -9,6 +9,7 @@ using Xunit;
 public class AdjustmentTests
 {
     static readonly byte[] Texture = MakeTexture();
+    static readonly System.Lazy<byte[]> Plain = new(() => Watercolor(""));
 
     static byte[] MakeTexture()
     {
@@ -38,7 +39,7 @@ public class AdjustmentTests
     [InlineData("-l 3")]
     public void PreFilterChangesTheResult(string option)
     {
-        var plain = Watercolor("");
+        var plain = Plain.Value;
         var filtered = Watercolor(option);
         Assert.Equal(plain.Length, filtered.Length);
         Assert.True(plain.Zip(filtered, (a, b) => System.Math.Abs(a - b) > 2).Count(d => d) > plain.Length / 20);

@@ -17,11 +17,14 @@ public class EffectTests
         return Filter.Raw(m);
     }
 
+    static readonly byte[] Input = Frame();
+
     static byte[] Run(string options, byte[] input = null)
     {
-        var r = Filter.Run($"{options} -w {W} -h {H} -i PIPE:{W}x{H},30 -z true", input ?? Frame());
+        input ??= Input;
+        var r = Filter.Run($"{options} -w {W} -h {H} -i PIPE:{W}x{H},30 -z true", input);
         Assert.Equal(0, r.Code);
-        Assert.Equal(W * H * 3 * (input == null ? 1 : input.Length / (W * H * 3)), r.Out.Length);
+        Assert.Equal(input.Length, r.Out.Length);
         return r.Out;
     }
 
@@ -111,7 +114,7 @@ public class EffectTests
     [Fact]
     public void SketchNoiseIsRenewedEachFrameOnlyWhenAsked()
     {
-        var two = Frame().Concat(Frame()).ToArray();
+        var two = Input.Concat(Input).ToArray();
         int size = W * H * 3;
         var kept = Run("-m 5", two);
         Assert.Equal(kept.Take(size), kept.Skip(size));
