@@ -120,15 +120,18 @@ namespace Yz_ImageEffect
 
         private void ShowImage(Mat image, bool isSave = false, string outPath = "")
         {
-            Mat dst1 = new Mat();
-            Mat out1 = new Mat();
-            Mat out2 = new Mat();
-            Mat out3 = new Mat();
+            // Every Mat of this render goes to the tracker, which releases them all when ShowImage
+            // returns, after the preview has copied the pixels or the file has been written.
+            using var tracker = new ResourcesTracker();
+            Mat dst1 = tracker.NewMat();
+            Mat out1 = tracker.NewMat();
+            Mat out2 = tracker.NewMat();
+            Mat out3 = tracker.NewMat();
             // Every effect runs on this resized copy at _W x _H, so the preview and the saved file
             // share one size and the slider thresholds act on the same pixels in both.
             Cv2.Resize(image, dst1, new OpenCvSharp.Size(_W, _H), 0, 0, InterpolationFlags.Cubic);
 
-            Mat mask = new Mat();
+            Mat mask = tracker.NewMat();
             switch ((int)ComboBox1.SelectedIndex)
             {
                 case 0:
@@ -142,18 +145,18 @@ namespace Yz_ImageEffect
                 case 9:
                     // Effects 0 to 2 are later subtracted from this white mask, so their
                     // white-on-black lines come out black on white.
-                    mask = new Mat(_H, _W, MatType.CV_8UC3, new Scalar(255, 255, 255));
+                    mask = tracker.T(new Mat(_H, _W, MatType.CV_8UC3, new Scalar(255, 255, 255)));
                     break;
                 case 4:
                     // The blackboard effect adds its chalk lines onto this dark green base, given
                     // in B,G,R order.
-                    mask = new Mat(_H, _W, MatType.CV_8UC3, new Scalar(0, 40, 0));
+                    mask = tracker.T(new Mat(_H, _W, MatType.CV_8UC3, new Scalar(0, 40, 0)));
                     break;
             }
 
             // The noise depends on the selected effect: a screen tone for ternarization, grain for
             // blackboard, streaks for sketch, and an empty Mat otherwise.
-            Mat Noise = MakeNoise();
+            Mat Noise = tracker.T(MakeNoise());
 
             // The slider stores the gamma times 100, and the exponent is its inverse. Slider 100
             // gives gamma 1 and an identity table. Slider 30 gives gamma 3.33, so input 128 maps
@@ -207,22 +210,22 @@ namespace Yz_ImageEffect
                 case 0:
                     // The order is fixed: resize, blur, sharpen, tone correction, then the effect,
                     // so a blur always takes place before sharpening.
-                    dst1 = Sharpen(dst1, 0.5f);
+                    dst1 = tracker.T(Sharpen(dst1, 0.5f));
                     break;
                 case 1:
-                    dst1 = Sharpen(dst1, 1f);
+                    dst1 = tracker.T(Sharpen(dst1, 1f));
                     break;
                 case 2:
-                    dst1 = Sharpen(dst1, 1.5f);
+                    dst1 = tracker.T(Sharpen(dst1, 1.5f));
                     break;
                 case 3:
-                    dst1 = UnsharpMask(dst1, 1f);
+                    dst1 = tracker.T(UnsharpMask(dst1, 1f));
                     break;
                 case 4:
-                    dst1 = UnsharpMask(dst1, 4f);
+                    dst1 = tracker.T(UnsharpMask(dst1, 4f));
                     break;
                 case 5:
-                    dst1 = UnsharpMask(dst1, 7f);
+                    dst1 = tracker.T(UnsharpMask(dst1, 7f));
                     break;
                 case 6:
                     Cv2.DetailEnhance(dst1, dst1, 6f, 0.15f);
@@ -239,54 +242,54 @@ namespace Yz_ImageEffect
             {
                 //ヒストグラム平坦化
                 case 0:
-                    dst1 = Autolevel(dst1);
+                    dst1 = tracker.T(Autolevel(dst1));
                     break;
                 //コントラスト補正
                 case 1:
-                    dst1 = Autolevel2(dst1, _W, _H);
+                    dst1 = tracker.T(Autolevel2(dst1, _W, _H));
                     break;
                 //Auto Color Balance
                 case 2:
-                    dst1 = Autolevel3(dst1);
+                    dst1 = tracker.T(Autolevel3(dst1));
                     break;
                 //局所コント
                 case 3:
-                    dst1 = Autolevel4(dst1);
+                    dst1 = tracker.T(Autolevel4(dst1));
                     break;
             }
 
-            Mat dst2 = new Mat();
+            Mat dst2 = tracker.NewMat();
             switch ((int)ComboBox1.SelectedIndex)
             {
                 case 0:
-                    dst2 = MakeEdge(dst1, Slider_eth1.Value, Slider_eth2.Value);
+                    dst2 = tracker.T(MakeEdge(dst1, Slider_eth1.Value, Slider_eth2.Value));
                     break;
                 case 1:
                     // Slider_th runs 1 to 255 here. Effect 1 also adds Canny edges, which is why
                     // both edge sliders are passed.
-                    dst2 = MakeThreshold(dst1, Slider_th.Value, Slider_eth1.Value, Slider_eth2.Value);
+                    dst2 = tracker.T(MakeThreshold(dst1, Slider_th.Value, Slider_eth1.Value, Slider_eth2.Value));
                     break;
                 case 2:
-                    dst2 = MakeTernarizing(dst1, Noise, Slider_eth1.Value, Slider_eth2.Value, Slider_tth1.Value, Slider_tth2.Value);
+                    dst2 = tracker.T(MakeTernarizing(dst1, Noise, Slider_eth1.Value, Slider_eth2.Value, Slider_tth1.Value, Slider_tth2.Value));
                     break;
                 case 3:
                     // Watercolor, sketch and the anime cases write their color result into dst1
                     // and skip the mask step below. dst2 stays an empty Mat for them.
-                    dst1 = MakeWatercolor(dst1, Slider_th.Value);
+                    dst1 = tracker.T(MakeWatercolor(dst1, Slider_th.Value));
                     break;
                 case 4:
-                    dst2 = MakeBlackboard(dst1, Noise, Slider_th.Value);
+                    dst2 = tracker.T(MakeBlackboard(dst1, Noise, Slider_th.Value));
                     break;
                 case 5:
                     // MakeSketch adds the noise into dst1 in place before it builds the result.
-                    dst1 = MakeSketch(dst1, Noise);
+                    dst1 = tracker.T(MakeSketch(dst1, Noise));
                     break;
                 case 6:
-                    dst1 = MakeAnime(dst1, Slider_th.Value, Slider_eth1.Value, Slider_eth2.Value, 0);
+                    dst1 = tracker.T(MakeAnime(dst1, Slider_th.Value, Slider_eth1.Value, Slider_eth2.Value, 0));
                 Cv2.LUT(dst1, _LUT, dst1);
                     break;
                 case 7:
-                    dst1 = MakeAnime2(dst1, Slider_th.Value, Slider_eth1.Value, Slider_eth2.Value, 0);
+                    dst1 = tracker.T(MakeAnime2(dst1, Slider_th.Value, Slider_eth1.Value, Slider_eth2.Value, 0));
                 Cv2.LUT(dst1, _LUT, dst1);
 
                     break;
@@ -303,6 +306,7 @@ namespace Yz_ImageEffect
                      () => {out2 = MakeAnime(dst1, Math.Min(255, opt1 + 5), opt2, opt3); },
                      () => {out3 = MakeAnime(dst1, opt1, opt2, opt3); }
                     );
+                    tracker.T(new[] { out1, out2, out3 });
                     // Averaging the ±5 variants and then mixing 66/34 with the centre one gives
                     // weights of about 0.33, 0.33 and 0.34. Each AddWeighted also adds a gamma
                     // offset of 1.
@@ -313,18 +317,18 @@ namespace Yz_ImageEffect
                     break;
                 case 9:
 
-                    dst2 = MakeEdge(dst1, Slider_eth1.Value, Slider_eth2.Value);
+                    dst2 = tracker.T(MakeEdge(dst1, Slider_eth1.Value, Slider_eth2.Value));
                     Cv2.CvtColor(dst1, out1, ColorConversionCodes.RGB2HSV);
-                    Mat[] split = Cv2.Split(out1);
-                    split[1] = split[1].ConvertScaleAbs(0.75, 0); //彩度を下げる
+                    Mat[] split = tracker.T(Cv2.Split(out1));
+                    split[1] = tracker.T(split[1].ConvertScaleAbs(0.75, 0)); //彩度を下げる
                     // Dividing V by the threshold and then multiplying by it quantizes brightness
                     // into bands, and the extra offset of half a band lifts it. For example, with
                     // th 64, V 200 becomes 3, then 3*64+32 = 224.
-                    split[2] = split[2].ConvertScaleAbs(1.0 / Slider_th.Value, 0);
-                    split[2] = split[2].ConvertScaleAbs(Slider_th.Value, Slider_th.Value / 2.0); //明るいお所を爆上げ
+                    split[2] = tracker.T(split[2].ConvertScaleAbs(1.0 / Slider_th.Value, 0));
+                    split[2] = tracker.T(split[2].ConvertScaleAbs(Slider_th.Value, Slider_th.Value / 2.0)); //明るいお所を爆上げ
                     Cv2.Merge(split, out1);
                     Cv2.CvtColor(out1, dst1, ColorConversionCodes.HSV2RGB);
-                    dst1 = dst1.MedianBlur(5); //平滑化
+                    dst1 = tracker.T(dst1.MedianBlur(5)); //平滑化
                     Cv2.LUT(dst1, _LUT, dst1); //閾値調整
                     // dst2 holds white Canny lines, so subtracting it draws the edges in black.
                     Cv2.Subtract(dst1, dst2, dst1); //エッジ足す
@@ -332,7 +336,7 @@ namespace Yz_ImageEffect
                     break;
 
                 default:
-                    dst2 = dst1.Clone();
+                    dst2 = tracker.T(dst1.Clone());
                     break;
             }
 
@@ -353,8 +357,18 @@ namespace Yz_ImageEffect
 
             if (isSave)
             {
-                // ImWrite chooses the encoder from the extension of outPath.
-                Cv2.ImWrite(outPath, dst1);
+                // ImWrite chooses the encoder from the extension of outPath. It returns false when it
+                // cannot write there, and throws when no encoder has that extension.
+                bool saved = false;
+                try
+                {
+                    saved = Cv2.ImWrite(outPath, dst1);
+                }
+                catch (OpenCVException) { }
+                if (saved == false)
+                {
+                    MessageBox.Show("ファイルを保存できませんでした");
+                }
             }
             else
             {
@@ -369,6 +383,7 @@ namespace Yz_ImageEffect
             if (ofd.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
                 TextBox1.Text = ofd.FileName;
+                if (_Input != null) _Input.Dispose();
                 _Input = new Mat(TextBox1.Text, ImreadModes.Color);
                 _CurrentDir = System.IO.Path.GetDirectoryName(TextBox1.Text);
                 // Flag 0 and 1 keep the slider and combo handlers from rendering while the
@@ -421,7 +436,7 @@ namespace Yz_ImageEffect
             // dots. The 0.1 scale lowers them to about 25.
             Cv2.Randn(result, 128, 100);
             Cv2.Threshold(result, result, 245, 255, ThresholdTypes.Binary);
-            result = result.ConvertScaleAbs(0.1, 0);
+            Cv2.ConvertScaleAbs(result, result, 0.1, 0);
 
             // rh x rw float kernel that starts at zero. The anti-diagonal line of weight 1/size
             // turns each dot into a short slanted streak.
@@ -431,6 +446,8 @@ namespace Yz_ImageEffect
 
             Mat dst = new Mat();
             Cv2.Filter2D(result, dst, MatType.CV_8UC1, kernel, null, 0, BorderTypes.Reflect101);
+            result.Dispose();
+            kernel.Dispose();
             return dst;
         }
 
@@ -445,6 +462,7 @@ namespace Yz_ImageEffect
             {
                 case 2:
                     //トーン定規的
+                    mat.Dispose();
                     mat = new Mat(120, 120, MatType.CV_8UC1, new Scalar(255));
                     // Diagonal lines every 4 px across a 120 px white tile. The loop runs to 240
                     // so the lines also reach the lower-right half.
@@ -462,6 +480,7 @@ namespace Yz_ImageEffect
                     {
                         Cv2.HConcat(mat, dst, mat);
                     }
+                    dst.Dispose();
                     dst = mat.Clone();
                     // dst now holds a full-width strip, so each VConcat adds one strip in the same
                     // way.
@@ -469,6 +488,7 @@ namespace Yz_ImageEffect
                     {
                         Cv2.VConcat(mat, dst, mat);
                     }
+                    dst.Dispose();
                     dst = mat.Clone(new OpenCvSharp.Rect(0, 0, _W, _H));
                     break;
                 case 4:
@@ -487,9 +507,13 @@ namespace Yz_ImageEffect
                     Cv2.Max(mats, mats1, mat);
                     Cv2.Max(mat, mats2, mat);
                     Cv2.CvtColor(mat, dst, ColorConversionCodes.GRAY2BGR);
+                    mats.Dispose();
+                    mats1.Dispose();
+                    mats2.Dispose();
                     break;
             }
 
+            mat.Dispose();
             return dst;
         }
 
@@ -515,6 +539,9 @@ namespace Yz_ImageEffect
 
             // 元画像と半々で合成
             Cv2.AddWeighted(dst, 0.5, dst1, 0.5, 1.0, HSV);
+            dst1.Dispose();
+            foreach (Mat m in mv)
+                m.Dispose();
             return(HSV);
         }
 
@@ -564,12 +591,16 @@ namespace Yz_ImageEffect
 
             // Shifting first and then scaling mirrors (Y - min) * ratio. ConvertScaleAbs saturates
             // each step to 0..255.
-            mv[0] = mv[0].ConvertScaleAbs(1, -untrimmed_min_index);
-            mv[0] = mv[0].ConvertScaleAbs(normalization_ratio, 0);
+            Cv2.ConvertScaleAbs(mv[0], mv[0], 1, -untrimmed_min_index);
+            Cv2.ConvertScaleAbs(mv[0], mv[0], normalization_ratio, 0);
             Cv2.Merge(mv, HSV);
 
             // RGBに戻す
             Cv2.CvtColor(HSV, dst1, ColorConversionCodes.YUV2RGB);
+            HSV.Dispose();
+            hist.Dispose();
+            foreach (Mat m in mv)
+                m.Dispose();
 
             return dst1;
         }
@@ -624,12 +655,16 @@ namespace Yz_ImageEffect
 
             normalization_ratio = 255.0 / (untrimmed_max_index - untrimmed_min_index);
 
-            mv[0] = mv[0].ConvertScaleAbs(1, -untrimmed_min_index);
-            mv[0] = mv[0].ConvertScaleAbs(normalization_ratio, 0);
+            Cv2.ConvertScaleAbs(mv[0], mv[0], 1, -untrimmed_min_index);
+            Cv2.ConvertScaleAbs(mv[0], mv[0], normalization_ratio, 0);
             Cv2.Merge(mv, HSV);
 
             // RGBに戻す
             Cv2.CvtColor(HSV, dst1, ColorConversionCodes.YUV2RGB);
+            HSV.Dispose();
+            hist.Dispose();
+            foreach (Mat m in mv)
+                m.Dispose();
 
             return dst1;
 
@@ -652,6 +687,10 @@ namespace Yz_ImageEffect
 
             // RGBに戻す
             Cv2.CvtColor(HSV, dst1, ColorConversionCodes.YUV2RGB);
+            HSV.Dispose();
+            clehe.Dispose();
+            foreach (Mat m in mv)
+                m.Dispose();
 
             return dst1;
         }
@@ -720,6 +759,7 @@ namespace Yz_ImageEffect
             Cv2.Add(bin, dst2, src1);
             Cv2.CvtColor(src1, bin, ColorConversionCodes.GRAY2BGR);
 
+            dst2.Dispose();
             dst2 = MakeEdge(src, thresh1, thresh2);
             Cv2.Add(bin, dst2, bin);
 
@@ -774,9 +814,11 @@ namespace Yz_ImageEffect
 
             Cv2.CvtColor(dst2, dst1, ColorConversionCodes.YUV2RGB);
             Cv2.CvtColor(dst1, dst2, ColorConversionCodes.RGB2HSV);
+            foreach (Mat m in split)
+                m.Dispose();
             split = Cv2.Split(dst2);
             // Saturation is raised by 1.4 and clamped at 255.
-            split[1] = split[1].ConvertScaleAbs(1.4, 0); //彩度を上げる
+            Cv2.ConvertScaleAbs(split[1], split[1], 1.4, 0); //彩度を上げる
             Cv2.Merge(split, dst2);
             Cv2.CvtColor(dst2, dst1, ColorConversionCodes.HSV2RGB);
             Cv2.MedianBlur(dst1, dst1, 5); //平滑化
@@ -791,6 +833,10 @@ namespace Yz_ImageEffect
             dst4 = null;
             dst5.Dispose();
             dst5 = null;
+            foreach (Mat m in split)
+                m.Dispose();
+            foreach (Mat m in split1)
+                m.Dispose();
             return dst2;
         }
 
@@ -875,6 +921,10 @@ namespace Yz_ImageEffect
             Marshal.Copy(bytes3, 0, mat[2].Data, bytes.Length);
 
             Cv2.Merge(mat, src1);
+            imgGray.Dispose();
+            dst.Dispose();
+            foreach (Mat m in mat)
+                m.Dispose();
 
             return src1;
         }
@@ -944,17 +994,17 @@ namespace Yz_ImageEffect
             Mat[] mv = Cv2.Split(dst1);
             // Hue is quantized into steps of 9. For example, 100 / 9 rounds to 11, and 11 * 9 =
             // 99.
-            mv[0] = mv[0].ConvertScaleAbs(1.0 / 9, 0);
-            mv[0] = mv[0].ConvertScaleAbs(9, 0);
+            Cv2.ConvertScaleAbs(mv[0], mv[0], 1.0 / 9, 0);
+            Cv2.ConvertScaleAbs(mv[0], mv[0], 9, 0);
             Cv2.Merge(mv, dst1);
             Cv2.CvtColor(dst1, dst2, ColorConversionCodes.HSV2RGB);
 
             // Saturation and value are quantized into steps of thresh. A larger thresh gives fewer
             // bands and so fewer, bolder edges.
-            mv[1] = mv[1].ConvertScaleAbs(1.0 / thresh, 0);
-            mv[1] = mv[1].ConvertScaleAbs(thresh, 0);
-            mv[2] = mv[2].ConvertScaleAbs(1.0 / thresh, 0);
-            mv[2] = mv[2].ConvertScaleAbs(thresh, 0);
+            Cv2.ConvertScaleAbs(mv[1], mv[1], 1.0 / thresh, 0);
+            Cv2.ConvertScaleAbs(mv[1], mv[1], thresh, 0);
+            Cv2.ConvertScaleAbs(mv[2], mv[2], 1.0 / thresh, 0);
+            Cv2.ConvertScaleAbs(mv[2], mv[2], thresh, 0);
 
             dst3 = mv[0].Canny(thresh1, thresh2, 5);
             dst4 = mv[1].Canny(thresh1, thresh2, 5);
@@ -962,6 +1012,7 @@ namespace Yz_ImageEffect
             Cv2.Add(dst3, dst4, dst3);
             Cv2.Add(dst3, dst5, dst3);
 
+            dst4.Dispose();
             dst4 = src.Canny(thresh1, thresh2, 5);
 
             Cv2.Add(dst4, dst3, dst6);
@@ -970,6 +1021,9 @@ namespace Yz_ImageEffect
             dst3.Dispose();
             dst4.Dispose();
             dst5.Dispose();
+            dst2.Dispose();
+            foreach (Mat m in mv)
+                m.Dispose();
             return dst6; //線画
         }
 
@@ -992,10 +1046,13 @@ namespace Yz_ImageEffect
 
             // src is smoothed before edge detection. imgColor keeps the unblurred colors for the
             // fills.
-            src = src.GaussianBlur(new OpenCvSharp.Size(3, 3), 1.5, 0, BorderTypes.Reflect101);
+            Cv2.GaussianBlur(src, src, new OpenCvSharp.Size(3, 3), 1.5, 0, BorderTypes.Reflect101);
             Cv2.CvtColor(src, color, ColorConversionCodes.RGB2HSV);
-            dst3 = Cv2.Split(color)[2].Canny(thresh1, thresh2, 5);
+            Cv2.ExtractChannel(color, dst2, 2);
+            Cv2.Canny(dst2, dst3, thresh1, thresh2, 5);
             edge = PreAnime(src, thresh, thresh1, thresh2);
+            // The first parallel pass below makes this line image again.
+            edge.Dispose();
 
 
 
@@ -1057,7 +1114,7 @@ namespace Yz_ImageEffect
                 dst.FloodFill(new OpenCvSharp.Point(label_array[k].x, label_array[k].y), new Scalar((byte)((double)label_array[k].col1 / label_array[k].count), (byte)((double)label_array[k].col2 / label_array[k].count), (byte)((double)label_array[k].col3 / label_array[k].count)));
             }
             Cv2.Add(dst, edge, dst);
-            dst = dst.MedianBlur(5); //平滑化
+            Cv2.MedianBlur(dst, dst, 5); //平滑化
 
             switch (mode)
             {
@@ -1089,6 +1146,8 @@ namespace Yz_ImageEffect
             dst3 = null;
             imgColor.Dispose();
             imgColor = null;
+            src.Dispose();
+            src = null;
 
             return dst;
         }
@@ -1111,9 +1170,10 @@ namespace Yz_ImageEffect
             int width = src.Width;
             int height = src.Height;
 
-            src = src.GaussianBlur(new OpenCvSharp.Size(3, 3), 1.5, 0, BorderTypes.Reflect101);
+            Cv2.GaussianBlur(src, src, new OpenCvSharp.Size(3, 3), 1.5, 0, BorderTypes.Reflect101);
             Cv2.CvtColor(src, color, ColorConversionCodes.RGB2HSV);
-            dst3 = Cv2.Split(color)[2].Canny(thresh1, thresh2, 5);
+            Cv2.ExtractChannel(color, dst2, 2);
+            Cv2.Canny(dst2, dst3, thresh1, thresh2, 5);
             edge = PreAnime(src, thresh, thresh1, thresh2);
 
             Cv2.BitwiseNot(edge, dst);
@@ -1155,7 +1215,7 @@ namespace Yz_ImageEffect
                 dst.FloodFill(new OpenCvSharp.Point(label_array[k].x, label_array[k].y), new Scalar((byte)((double)label_array[k].col1 / label_array[k].count), (byte)((double)label_array[k].col2 / label_array[k].count), (byte)((double)label_array[k].col3 / label_array[k].count)));
             }
             Cv2.Add(dst, edge, dst);
-            dst = dst.MedianBlur(5); //平滑化
+            Cv2.MedianBlur(dst, dst, 5); //平滑化
 
             switch (mode)
             {
@@ -1182,6 +1242,8 @@ namespace Yz_ImageEffect
             dst3 = null;
             imgColor.Dispose();
             imgColor = null;
+            src.Dispose();
+            src = null;
 
             return dst;
         }
