@@ -320,15 +320,15 @@ namespace Yz_ImageEffect
                     dst2 = tracker.T(MakeEdge(dst1, Slider_eth1.Value, Slider_eth2.Value));
                     Cv2.CvtColor(dst1, out1, ColorConversionCodes.RGB2HSV);
                     Mat[] split = tracker.T(Cv2.Split(out1));
-                    split[1] = tracker.T(split[1].ConvertScaleAbs(0.75, 0)); //彩度を下げる
+                    Cv2.ConvertScaleAbs(split[1], split[1], 0.75, 0); //彩度を下げる
                     // Dividing V by the threshold and then multiplying by it quantizes brightness
                     // into bands, and the extra offset of half a band lifts it. For example, with
                     // th 64, V 200 becomes 3, then 3*64+32 = 224.
-                    split[2] = tracker.T(split[2].ConvertScaleAbs(1.0 / Slider_th.Value, 0));
-                    split[2] = tracker.T(split[2].ConvertScaleAbs(Slider_th.Value, Slider_th.Value / 2.0)); //明るいお所を爆上げ
+                    Cv2.ConvertScaleAbs(split[2], split[2], 1.0 / Slider_th.Value, 0);
+                    Cv2.ConvertScaleAbs(split[2], split[2], Slider_th.Value, Slider_th.Value / 2.0); //明るいお所を爆上げ
                     Cv2.Merge(split, out1);
                     Cv2.CvtColor(out1, dst1, ColorConversionCodes.HSV2RGB);
-                    dst1 = tracker.T(dst1.MedianBlur(5)); //平滑化
+                    Cv2.MedianBlur(dst1, dst1, 5); //平滑化
                     Cv2.LUT(dst1, _LUT, dst1); //閾値調整
                     // dst2 holds white Canny lines, so subtracting it draws the edges in black.
                     Cv2.Subtract(dst1, dst2, dst1); //エッジ足す
