@@ -72,25 +72,25 @@ public class PencilSketchFilter {
 
 
 		VideoCapture capture = null;
-		int be=0,bf=0,bg=0,bh=0;
-		double bi = 0;
-		byte[] bj = null;
-		bool bk = false;
-		Stream bl = null;
-		System.Text.RegularExpressions.Regex bm = new System.Text.RegularExpressions.Regex(@"^PIPE\:[0-9]+x[0-9]+,[0-9.]+");
+		int outWidth=0,outHeight=0,inWidth=0,inHeight=0;
+		double fps = 0;
+		byte[] frameBuffer = null;
+		bool isPipe = false;
+		Stream inStream = null;
+		System.Text.RegularExpressions.Regex pipePattern = new System.Text.RegularExpressions.Regex(@"^PIPE\:[0-9]+x[0-9]+,[0-9.]+");
 
-		if(bm.IsMatch(opt.input)) {
-			bk = true;
-			bl = Console.OpenStandardInput();
-			// The PIPE:WxH,FPS form gives the raw BGR frame size read from stdin; bg/bh keep the
-			// input size, be/bf become the output size.
-			be = bg = int.Parse(opt.input.Split(':')[1].Split('x')[0]);
-			bf = bh = int.Parse(opt.input.Split(':')[1].Split('x')[1].Split(',')[0]);
-			bi = double.Parse(opt.input.Split(',')[1]);
+		if(pipePattern.IsMatch(opt.input)) {
+			isPipe = true;
+			inStream = Console.OpenStandardInput();
+			// The PIPE:WxH,FPS form gives the raw BGR frame size read from stdin; inWidth/inHeight
+			// keep the input size, outWidth/outHeight become the output size.
+			outWidth = inWidth = int.Parse(opt.input.Split(':')[1].Split('x')[0]);
+			outHeight = inHeight = int.Parse(opt.input.Split(':')[1].Split('x')[1].Split(',')[0]);
+			fps = double.Parse(opt.input.Split(',')[1]);
 			// One frame buffer of width*height*3 bytes; every frame must be read in full before it
 			// is used.
-			bj = new byte[bg*bh*3];
-			src = new Mat(bh, bg, MatType.CV_8UC3);
+			frameBuffer = new byte[inWidth*inHeight*3];
+			src = new Mat(inHeight, inWidth, MatType.CV_8UC3);
 		} else {
 			if(!System.IO.File.Exists(opt.input)) {
 				Console.Error.WriteLine("\n\n------------------------------------------------------------");
@@ -100,22 +100,22 @@ public class PencilSketchFilter {
 			}
 
 			capture = new VideoCapture(opt.input, VideoCaptureAPIs.ANY);
-			be = bg = capture.FrameWidth;
-			bf = bh = capture.FrameHeight;
-			bi = capture.Fps;
+			outWidth = inWidth = capture.FrameWidth;
+			outHeight = inHeight = capture.FrameHeight;
+			fps = capture.Fps;
 		}
 
-		int bn = (opt.x != null ? opt.x.Value : 0);
-		int bo = (opt.y != null ? opt.y.Value : 0);
-		Stream bp = Console.OpenStandardOutput();
+		int left = (opt.x != null ? opt.x.Value : 0);
+		int top = (opt.y != null ? opt.y.Value : 0);
+		Stream outStream = Console.OpenStandardOutput();
 
 
 		int maxWidth = _MaxWidth;
 		int maxHeight = _MaxHeight;
 		if (opt.VideoWidth != null) { maxWidth = Math.Min(maxWidth, opt.VideoWidth.Value); }
 		if (opt.VideoHeight != null) { maxHeight = Math.Min(maxHeight, opt.VideoHeight.Value); }
-		int ay;
-		int ax;
+		int backHeight;
+		int backWidth;
 		if(opt.background != null) {
 			if(!System.IO.File.Exists(opt.background)) {
 				Console.Error.WriteLine("\n\n------------------------------------------------------------");
@@ -124,13 +124,13 @@ public class PencilSketchFilter {
 				return 1;
 			}
 			background = new Mat(opt.background, ImreadModes.Color);
-			ax = background.Size().Width;
-			ay = background.Size().Height;
-			SetSize(ref ax, ref ay, _MaxWidth, _MaxHeight);
-			Cv2.Resize(background, back, new Size(ax, ay), 0, 0, InterpolationFlags.Cubic);
-			maxWidth = Math.Min(maxWidth, ax);
-			maxHeight = Math.Min(maxHeight, ay);
-			SetSize(ref be, ref bf, maxWidth, maxHeight);
+			backWidth = background.Size().Width;
+			backHeight = background.Size().Height;
+			SetSize(ref backWidth, ref backHeight, _MaxWidth, _MaxHeight);
+			Cv2.Resize(background, back, new Size(backWidth, backHeight), 0, 0, InterpolationFlags.Cubic);
+			maxWidth = Math.Min(maxWidth, backWidth);
+			maxHeight = Math.Min(maxHeight, backHeight);
+			SetSize(ref outWidth, ref outHeight, maxWidth, maxHeight);
 		} else {
 			Scalar col = new Scalar(0);
 			switch (opt.mode) {
@@ -151,46 +151,46 @@ public class PencilSketchFilter {
 			default:
 				break;
 			}
-			SetSize(ref be, ref bf, maxWidth, maxHeight);
-			back = new Mat(bf, be, MatType.CV_8UC3, col);
-			ax = be;
-			ay = bf;
+			SetSize(ref outWidth, ref outHeight, maxWidth, maxHeight);
+			back = new Mat(outHeight, outWidth, MatType.CV_8UC3, col);
+			backWidth = outWidth;
+			backHeight = outHeight;
 		}
 
 		// Centres the video on the background when no position is given.
-		if(opt.x == null) { bn = (((ax-be)) / 2); }
-		if(opt.y == null) { bo = (((ay-bf)) / 2); }
+		if(opt.x == null) { left = (((backWidth-outWidth)) / 2); }
+		if(opt.y == null) { top = (((backHeight-outHeight)) / 2); }
 
 #pragma warning disable 0618
 		// The offsets are capped so the rectangle cannot pass the right or bottom edge of the
 		// background.
-		Rect topLeftCorner = new Rect(Math.Min(bn, ax-be), Math.Min(bo, ay-bf), be, bf);
+		Rect videoArea = new Rect(Math.Min(left, backWidth-outWidth), Math.Min(top, backHeight-outHeight), outWidth, outHeight);
 #pragma warning restore 0618
 		// others is a view into back, so it shows the background behind the video area.
-		Mat others = new Mat(back, topLeftCorner);
-		Mat dots = new Mat(bf, be, MatType.CV_8UC1);
+		Mat others = new Mat(back, videoArea);
+		Mat dots = new Mat(outHeight, outWidth, MatType.CV_8UC1);
 		Mat dots2 = new Mat();
 		if(opt.mode == 2) {
 			// A 120x120 tile of diagonal lines every 4 pixels, tiled past the frame size and then
-			// cropped to be x bf for screen tone.
+			// cropped to outWidth x outHeight for screen tone.
 			dots = new Mat(120, 120, MatType.CV_8UC1, new Scalar(255));
 			for(int i=0; i < 240; i+=4 ){
 				Cv2.Line(dots, i, 0, 0, i, new Scalar(0));
 			}
 			dots2 = dots.Clone();
-			int h = (int)Math.Ceiling(((double)bf / 120.0));
-			int w = (int)Math.Ceiling(((double)be / 120.0));
+			int h = (int)Math.Ceiling(((double)outHeight / 120.0));
+			int w = (int)Math.Ceiling(((double)outWidth / 120.0));
 			for(int x=0; x < w; ++x ) Cv2.HConcat(dots, dots2, dots);
 			dots2 = dots.Clone();
 			for(int x=0; x < h; ++x ) Cv2.VConcat(dots, dots2, dots);
-			dots2 = dots.Clone(new Rect(0,0,be,bf));
+			dots2 = dots.Clone(new Rect(0,0,outWidth,outHeight));
 		} else if(opt.mode == 4) {
 			Cv2.Randn(dots, 128, 100);
 			Cv2.GaussianBlur(dots, dots2, new Size(7,7), 0.5);
 		} else if(opt.mode == 5) {
-			Mat tempdots = Make_random_motion_blur(be, bf, 22, 20, 20);
-			Mat tempdots2 = Make_random_motion_blur(be, bf, 20, 20, 20);
-			Mat tempdots3 = Make_random_motion_blur(be, bf, 18, 20, 20);
+			Mat tempdots = Make_random_motion_blur(outWidth, outHeight, 22, 20, 20);
+			Mat tempdots2 = Make_random_motion_blur(outWidth, outHeight, 20, 20, 20);
+			Mat tempdots3 = Make_random_motion_blur(outWidth, outHeight, 18, 20, 20);
 			Cv2.Max(tempdots, tempdots2, dots);
 			Cv2.Max(dots, tempdots3, dots);
 			Cv2.CvtColor(dots, dots2, ColorConversionCodes.GRAY2RGB);
@@ -199,16 +199,16 @@ public class PencilSketchFilter {
 
 		Console.Error.WriteLine("\n\n--------------------");
 		Console.Error.WriteLine("[Input video]");
-		Console.Error.WriteLine("fps:" + bi);
-		Console.Error.WriteLine("FrameWidth:" + bg);
-		Console.Error.WriteLine("FrameHeight:" + bh+"\n");
+		Console.Error.WriteLine("fps:" + fps);
+		Console.Error.WriteLine("FrameWidth:" + inWidth);
+		Console.Error.WriteLine("FrameHeight:" + inHeight+"\n");
 		Console.Error.WriteLine("[Output video]");
-		Console.Error.WriteLine("fps:" + bi);
-		Console.Error.WriteLine("FrameWidth:" + be);
-		Console.Error.WriteLine("FrameHeight:" + bf+"\n");
+		Console.Error.WriteLine("fps:" + fps);
+		Console.Error.WriteLine("FrameWidth:" + outWidth);
+		Console.Error.WriteLine("FrameHeight:" + outHeight+"\n");
 		Console.Error.WriteLine("[Back image]");
-		Console.Error.WriteLine("Width:" + ax);
-		Console.Error.WriteLine("Height:" + ay);
+		Console.Error.WriteLine("Width:" + backWidth);
+		Console.Error.WriteLine("Height:" + backHeight);
 		Console.Error.WriteLine("--------------------\n");
 
 		Window scene = null;
@@ -254,18 +254,18 @@ public class PencilSketchFilter {
 
 		while(true) {
 
-			if((!bk && !capture.IsOpened())) {
+			if((!isPipe && !capture.IsOpened())) {
 				break;
 			}
 			DateTime st = DateTime.Now;
 
-			if(bk) {
+			if(isPipe) {
 				// Pipe reads can return fewer bytes, so it loops until the frame is full or the
 				// stream ends; a zero read ends the run.
 				do {
-					readlen = bl.Read(bj, readtotal, bj.Length - readtotal);
+					readlen = inStream.Read(frameBuffer, readtotal, frameBuffer.Length - readtotal);
 					readtotal += readlen;
-				} while((readtotal < bj.Length && readlen > 0));
+				} while((readtotal < frameBuffer.Length && readlen > 0));
 				if(readlen == 0) {
 					readOk = false;
 				} else {
@@ -274,8 +274,8 @@ public class PencilSketchFilter {
 				// Each frame is a new Mat, so the buffer copy never writes into a Mat still in
 				// use.
 				readtotal = 0;
-				src = new Mat(bh, bg, MatType.CV_8UC3);
-				Marshal.Copy(bj, 0, src.Data, bj.Length);
+				src = new Mat(inHeight, inWidth, MatType.CV_8UC3);
+				Marshal.Copy(frameBuffer, 0, src.Data, frameBuffer.Length);
 			} else {
 				readOk = capture.Read(src);
 			}
@@ -294,7 +294,7 @@ public class PencilSketchFilter {
 
 			if(readOk) {
 				if(src.IsContinuous()) {
-					Cv2.Resize(src, dst, new Size(be, bf), 0, 0, InterpolationFlags.Cubic);
+					Cv2.Resize(src, dst, new Size(outWidth, outHeight), 0, 0, InterpolationFlags.Cubic);
 					// Keeps the resized unfiltered frame to blend in during fades.
 					src = dst.Clone();
 					switch(opt.blur) {
@@ -367,7 +367,7 @@ public class PencilSketchFilter {
 						dst = Autolevel(dst);
 						break;
 					case 1:
-						dst = Autolevel2(dst, be, bf);
+						dst = Autolevel2(dst, outWidth, outHeight);
 						break;
 					case 2:
 						dst = Autolevel3(dst);
@@ -476,18 +476,18 @@ public class PencilSketchFilter {
 					}
 
 					test = back.Clone();
-					test[topLeftCorner] = dst;
+					test[videoArea] = dst;
 					if(opt.outputStdout != true) {
 						scene.Image = test;
 						System.Windows.Forms.Application.DoEvents();
 						Cv2.WaitKey(1);
 						DateTime en = DateTime.Now;
 					} else {
-						// Writes the full composed background as raw frames of ax*ay*3 bytes, not
-						// only the video area.
-						byte[] bq = new byte[ax*ay*3];
-						Marshal.Copy(test.Data, bq, 0, bq.Length);
-						bp.Write(bq, 0, bq.Length);
+						// Writes the full composed background, not only the video area, as raw frames
+						// of backWidth*backHeight*3 bytes.
+						byte[] outFrame = new byte[backWidth*backHeight*3];
+						Marshal.Copy(test.Data, outFrame, 0, outFrame.Length);
+						outStream.Write(outFrame, 0, outFrame.Length);
 					}
 
 				} else {
@@ -508,8 +508,8 @@ public class PencilSketchFilter {
 		dst.Dispose();
 		src.Dispose();
 		if(capture!=null)capture.Dispose();
-		bp.Close();
-		if(bl != null) bl.Close();
+		outStream.Close();
+		if(inStream != null) inStream.Close();
 		return 0;
 	}
 
