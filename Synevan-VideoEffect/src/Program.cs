@@ -43,7 +43,7 @@ public class PencilSketchFilter {
 		Options opt = null;
 #pragma warning disable 0168
 		if(optret.Tag==ParserResultType.Parsed) {
-			Parsed<Options> parsed = ((optret as Parsed<Options>));
+			Parsed<Options> parsed = optret as Parsed<Options>;
 			opt = parsed.Value;
 		} else {
 			Console.Error.WriteLine("\n\n------------------------------------------------------------");
@@ -77,7 +77,7 @@ public class PencilSketchFilter {
 		byte[] frameBuffer = null;
 		bool isPipe = false;
 		Stream inStream = null;
-		System.Text.RegularExpressions.Regex pipePattern = new System.Text.RegularExpressions.Regex(@"^PIPE\:[0-9]+x[0-9]+,[0-9.]+");
+		Regex pipePattern = new Regex(@"^PIPE\:[0-9]+x[0-9]+,[0-9.]+");
 
 		if(pipePattern.IsMatch(opt.input)) {
 			isPipe = true;
@@ -158,8 +158,8 @@ public class PencilSketchFilter {
 		}
 
 		// Centres the video on the background when no position is given.
-		if(opt.x == null) { left = (((backWidth-outWidth)) / 2); }
-		if(opt.y == null) { top = (((backHeight-outHeight)) / 2); }
+		if(opt.x == null) { left = (backWidth-outWidth) / 2; }
+		if(opt.y == null) { top = (backHeight-outHeight) / 2; }
 
 #pragma warning disable 0618
 		// The offsets are capped so the rectangle cannot pass the right or bottom edge of the
@@ -178,8 +178,8 @@ public class PencilSketchFilter {
 				Cv2.Line(dots, i, 0, 0, i, new Scalar(0));
 			}
 			dots2 = dots.Clone();
-			int h = (int)Math.Ceiling(((double)outHeight / 120.0));
-			int w = (int)Math.Ceiling(((double)outWidth / 120.0));
+			int h = (int)Math.Ceiling(outHeight / 120.0);
+			int w = (int)Math.Ceiling(outWidth / 120.0);
 			for(int x=0; x < w; ++x ) Cv2.HConcat(dots, dots2, dots);
 			dots2 = dots.Clone();
 			for(int x=0; x < h; ++x ) Cv2.VConcat(dots, dots2, dots);
@@ -248,16 +248,15 @@ public class PencilSketchFilter {
 			fadeV = 100;
 		}
 		// With both fades set, the start level depends on which fade comes first.
-		if((opt.fade_in != null && opt.fade_out != null)) {
+		if(opt.fade_in != null && opt.fade_out != null) {
 			if(fadeIn < fadeOut) fadeV = 0; else fadeV = 100;
 		}
 
 		while(true) {
 
-			if((!isPipe && !capture.IsOpened())) {
+			if(!isPipe && !capture.IsOpened()) {
 				break;
 			}
-			DateTime st = DateTime.Now;
 
 			if(isPipe) {
 				// Pipe reads can return fewer bytes, so it loops until the frame is full or the
@@ -265,7 +264,7 @@ public class PencilSketchFilter {
 				do {
 					readlen = inStream.Read(frameBuffer, readtotal, frameBuffer.Length - readtotal);
 					readtotal += readlen;
-				} while((readtotal < frameBuffer.Length && readlen > 0));
+				} while(readtotal < frameBuffer.Length && readlen > 0);
 				if(readlen == 0) {
 					readOk = false;
 				} else {
@@ -444,7 +443,7 @@ public class PencilSketchFilter {
 						// fadeV runs from 0 to 100; at 0 only the source shows, at 100 only the
 						// effect; edges fade in with it.
 						Cv2.AddWeighted(src, (100-fadeV)/100.0, others, fadeV/100.0, 1, dst);
-						edge = edge.ConvertScaleAbs((double)fadeV/100.0);
+						edge = edge.ConvertScaleAbs(fadeV/100.0);
 						Cv2.Subtract(dst, edge, dst);
 						break;
 					case 3:
@@ -457,7 +456,7 @@ public class PencilSketchFilter {
 						break;
 					case 4:
 						Cv2.AddWeighted(src, (100-fadeV)/100.0, others, fadeV/100.0, 1, dst);
-						edge = edge.ConvertScaleAbs((double)fadeV/100.0);
+						edge = edge.ConvertScaleAbs(fadeV/100.0);
 						Cv2.Add(dst, edge, dst);
 						break;
 					default:
@@ -481,7 +480,6 @@ public class PencilSketchFilter {
 						scene.Image = test;
 						System.Windows.Forms.Application.DoEvents();
 						Cv2.WaitKey(1);
-						DateTime en = DateTime.Now;
 					} else {
 						// Writes the full composed background, not only the video area, as raw frames
 						// of backWidth*backHeight*3 bytes.
@@ -572,7 +570,7 @@ public class PencilSketchFilter {
 		}
 		// Stretches luma from the darkest to brightest occupied bin to 0..255. If every pixel has
 		// one luma, max equals min and k is infinite.
-		k = 255.0/((double)max - (double)min);
+		k = 255.0/(max - min);
 		hsvPlanes[0] = hsvPlanes[0].ConvertScaleAbs(1, -min);
 		hsvPlanes[0] = hsvPlanes[0].ConvertScaleAbs(k, 0);
 		Cv2.Merge(hsvPlanes, dst2);
@@ -611,7 +609,7 @@ public class PencilSketchFilter {
 		}
 		// If fewer than the clip count of pixels differ, max can fall below or equal min and k
 		// becomes negative or infinite.
-		k = 255.0/((double)max - (double)min);
+		k = 255.0/(max - min);
 		hsvPlanes[0] = hsvPlanes[0].ConvertScaleAbs(1, -min);
 		hsvPlanes[0] = hsvPlanes[0].ConvertScaleAbs(k, 0);
 		Cv2.Merge(hsvPlanes, dst2);
@@ -656,8 +654,8 @@ public class PencilSketchFilter {
 		}
 		// Maps the upper half (median to max) onto 128..255 and the lower half (min to median)
 		// onto 0..127 separately.
-		k2 = 128.0/((double)max - (double)max2);
-		k = 127.0/((double)max2 - (double)min);
+		k2 = 128.0/(max - max2);
+		k = 127.0/(max2 - min);
 		mask1 = hsvPlanes[0].InRange(max2, 255);
 		mask2 = hsvPlanes[0].InRange(0, max2-1);
 		Cv2.BitwiseAnd(hsvPlanes[0], mask1, hsv_high);
@@ -753,7 +751,6 @@ public class PencilSketchFilter {
 
 
 	static public Mat PreAnime(Mat src, int thresh, int thresh1, int thresh2) {
-		Mat hsv = new Mat();
 		Mat lab = new Mat();
 		Mat res1 = new Mat();
 		Mat res2 = new Mat();
@@ -785,7 +782,6 @@ public class PencilSketchFilter {
 		// Edge map is the saturating sum of Canny on each quantised HSV plane plus Canny on the
 		// hue-quantised colour image.
 		Cv2.Add(res2, res1, dst4);
-		hsv.Dispose();
 		res1.Dispose();
 		res2.Dispose();
 		res3.Dispose();
@@ -898,13 +894,11 @@ public class PencilSketchFilter {
 	static public Mat MakeAnime(Mat src_org, int? thresh = 64, int? thresh1 = 300, int? thresh2 = 1000, int mode = 0) {
 		Mat src = src_org.Clone();
 		Mat src2 = src_org.Clone();
-		Mat hsv = new Mat();
 		Mat edge = new Mat();
 		Mat edge1 = new Mat();
 		Mat edge2 = new Mat();
 		Mat wide = new Mat();
 		Mat dst3 = new Mat();
-		Mat cross = new Mat();
 
 
 		if(thresh == null) thresh = 64;
@@ -971,8 +965,6 @@ public class PencilSketchFilter {
 			break;
 		}
 		wide.Dispose();
-		hsv.Dispose();
-		cross.Dispose();
 		edge.Dispose();
 		edge2.Dispose();
 		dst3.Dispose();
