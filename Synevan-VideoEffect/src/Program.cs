@@ -421,13 +421,13 @@ public class PencilSketchFilter {
 						if(opt.Threshold == null) opt.Threshold = 64;
 						edge = MakeEdge(dst, opt.EdgeThreshold1, opt.EdgeThreshold2);
 						Cv2.CvtColor(dst, out1, ColorConversionCodes.RGB2HSV);
-						Mat[] labPlanes = Cv2.Split(out1);
-						labPlanes[1] = labPlanes[1].ConvertScaleAbs(0.75, 0);
+						Mat[] hsvPlanes = Cv2.Split(out1);
+						hsvPlanes[1] = hsvPlanes[1].ConvertScaleAbs(0.75, 0);
 						// Dividing then multiplying by Threshold quantises value into Threshold
 						// steps; the offset of half a step centres each band.
-						labPlanes[2] = labPlanes[2].ConvertScaleAbs(1/(double)opt.Threshold, 0);
-						labPlanes[2] = labPlanes[2].ConvertScaleAbs(opt.Threshold.Value, opt.Threshold.Value/2.0);
-						Cv2.Merge(labPlanes, out1);
+						hsvPlanes[2] = hsvPlanes[2].ConvertScaleAbs(1/(double)opt.Threshold, 0);
+						hsvPlanes[2] = hsvPlanes[2].ConvertScaleAbs(opt.Threshold.Value, opt.Threshold.Value/2.0);
+						Cv2.Merge(hsvPlanes, out1);
 						Cv2.CvtColor(out1, dst, ColorConversionCodes.HSV2RGB);
 						dst = dst.MedianBlur(5);
 						Cv2.LUT(dst, _LUT, dst);
@@ -522,11 +522,11 @@ public class PencilSketchFilter {
 		Cv2.CvtColor(dst, dst2, ColorConversionCodes.RGB2YUV);
 
 		//ヒストグラム平坦化
-		Mat[] hsvPlanes = Cv2.Split(dst2);
-		Cv2.EqualizeHist(hsvPlanes[0], hsvPlanes[0]);
+		Mat[] yuvPlanes = Cv2.Split(dst2);
+		Cv2.EqualizeHist(yuvPlanes[0], yuvPlanes[0]);
 
 		//YUVデータを結合
-		Cv2.Merge(hsvPlanes, dst2);
+		Cv2.Merge(yuvPlanes, dst2);
 
 		//RGBに変換
 		Cv2.CvtColor(dst2, dst3, ColorConversionCodes.YUV2RGB);
@@ -544,7 +544,7 @@ public class PencilSketchFilter {
 		int min;
 		int max;
 
-		Mat[] hsvPlanes = Cv2.Split(dst2);
+		Mat[] yuvPlanes = Cv2.Split(dst2);
 		Mat histValue = new Mat();
 		Mat[] planes = new Mat[] { dst2 };
 		int[] channels = new int[] { 0 };
@@ -571,9 +571,9 @@ public class PencilSketchFilter {
 		// Stretches luma from the darkest to brightest occupied bin to 0..255. If every pixel has
 		// one luma, max equals min and k is infinite.
 		k = 255.0/(max - min);
-		hsvPlanes[0] = hsvPlanes[0].ConvertScaleAbs(1, -min);
-		hsvPlanes[0] = hsvPlanes[0].ConvertScaleAbs(k, 0);
-		Cv2.Merge(hsvPlanes, dst2);
+		yuvPlanes[0] = yuvPlanes[0].ConvertScaleAbs(1, -min);
+		yuvPlanes[0] = yuvPlanes[0].ConvertScaleAbs(k, 0);
+		Cv2.Merge(yuvPlanes, dst2);
 		Cv2.CvtColor(dst2, dst3, ColorConversionCodes.YUV2RGB);
 		return dst3;
 	}
@@ -587,7 +587,7 @@ public class PencilSketchFilter {
 		long pixels = (long)((double)w*(double)h*0.02);
 		long sum = 0;
 		Cv2.CvtColor(dst, dst2, ColorConversionCodes.RGB2YUV);
-		Mat[] hsvPlanes = Cv2.Split(dst2);
+		Mat[] yuvPlanes = Cv2.Split(dst2);
 		Mat histValue = new Mat();
 		Mat[] planes = new Mat[] { dst2 };
 		int[] channels = new int[] { 0 };
@@ -610,9 +610,9 @@ public class PencilSketchFilter {
 		// If fewer than the clip count of pixels differ, max can fall below or equal min and k
 		// becomes negative or infinite.
 		k = 255.0/(max - min);
-		hsvPlanes[0] = hsvPlanes[0].ConvertScaleAbs(1, -min);
-		hsvPlanes[0] = hsvPlanes[0].ConvertScaleAbs(k, 0);
-		Cv2.Merge(hsvPlanes, dst2);
+		yuvPlanes[0] = yuvPlanes[0].ConvertScaleAbs(1, -min);
+		yuvPlanes[0] = yuvPlanes[0].ConvertScaleAbs(k, 0);
+		Cv2.Merge(yuvPlanes, dst2);
 		Cv2.CvtColor(dst2, dst3, ColorConversionCodes.YUV2RGB);
 		return dst3;
 	}
@@ -623,13 +623,13 @@ public class PencilSketchFilter {
 		Mat dst3 = new Mat();
 		Mat mask1 = new Mat();
 		Mat mask2 = new Mat();
-		Mat hsv_high = new Mat();
-		Mat hsv_low = new Mat();
+		Mat y_high = new Mat();
+		Mat y_low = new Mat();
 		long pixels = (long)((double)w*(double)h*0.02);
 		long pixels2 = (long)((double)w*(double)h*0.5);
 		long sum = 0;
 		Cv2.CvtColor(dst, dst2, ColorConversionCodes.RGB2YUV);
-		Mat[] hsvPlanes = Cv2.Split(dst2);
+		Mat[] yuvPlanes = Cv2.Split(dst2);
 		Mat histValue = new Mat();
 		Mat[] planes = new Mat[] { dst2 };
 		int[] channels = new int[] { 0 };
@@ -656,24 +656,24 @@ public class PencilSketchFilter {
 		// onto 0..127 separately.
 		k2 = 128.0/(max - max2);
 		k = 127.0/(max2 - min);
-		mask1 = hsvPlanes[0].InRange(max2, 255);
-		mask2 = hsvPlanes[0].InRange(0, max2-1);
-		Cv2.BitwiseAnd(hsvPlanes[0], mask1, hsv_high);
-		Cv2.BitwiseAnd(hsvPlanes[0], mask2, hsv_low);
-		Cv2.BitwiseNot(hsv_low, hsv_low);
-		hsv_high = hsv_high.ConvertScaleAbs(1, -max2);
-		hsv_high = hsv_high.ConvertScaleAbs(k2, 0);
-		hsv_high = hsv_high.ConvertScaleAbs(1, 128);
-		Cv2.BitwiseAnd(hsv_high, mask1, hsv_high);
+		mask1 = yuvPlanes[0].InRange(max2, 255);
+		mask2 = yuvPlanes[0].InRange(0, max2-1);
+		Cv2.BitwiseAnd(yuvPlanes[0], mask1, y_high);
+		Cv2.BitwiseAnd(yuvPlanes[0], mask2, y_low);
+		Cv2.BitwiseNot(y_low, y_low);
+		y_high = y_high.ConvertScaleAbs(1, -max2);
+		y_high = y_high.ConvertScaleAbs(k2, 0);
+		y_high = y_high.ConvertScaleAbs(1, 128);
+		Cv2.BitwiseAnd(y_high, mask1, y_high);
 		// The low half was inverted so the offset and scale count down from the median; it is
 		// inverted back afterwards.
-		hsv_low = hsv_low.ConvertScaleAbs(1, max2-256);
-		hsv_low = hsv_low.ConvertScaleAbs(k, 0);
-		hsv_low = hsv_low.ConvertScaleAbs(1, 127);
-		Cv2.BitwiseNot(hsv_low, hsv_low);
-		Cv2.BitwiseAnd(hsv_low, mask2, hsv_low);
-		Cv2.Add(hsv_low, hsv_high, hsvPlanes[0], null, -1);
-		Cv2.Merge(hsvPlanes, dst2);
+		y_low = y_low.ConvertScaleAbs(1, max2-256);
+		y_low = y_low.ConvertScaleAbs(k, 0);
+		y_low = y_low.ConvertScaleAbs(1, 127);
+		Cv2.BitwiseNot(y_low, y_low);
+		Cv2.BitwiseAnd(y_low, mask2, y_low);
+		Cv2.Add(y_low, y_high, yuvPlanes[0], null, -1);
+		Cv2.Merge(yuvPlanes, dst2);
 		Cv2.CvtColor(dst2, dst3, ColorConversionCodes.YUV2RGB);
 		return dst3;
 	}
@@ -687,12 +687,12 @@ public class PencilSketchFilter {
 		Cv2.CvtColor(dst, dst2, ColorConversionCodes.RGB2YUV);
 
 		//ヒストグラム平坦化
-		Mat[] hsvPlanes = Cv2.Split(dst2);
-		var dst4 = CLAHE.Create(2);
-		dst4.Apply(hsvPlanes[0], hsvPlanes[0]);
+		Mat[] yuvPlanes = Cv2.Split(dst2);
+		var clahe = CLAHE.Create(2);
+		clahe.Apply(yuvPlanes[0], yuvPlanes[0]);
 
 		//YUVデータを結合
-		Cv2.Merge(hsvPlanes, dst2);
+		Cv2.Merge(yuvPlanes, dst2);
 
 		//RGBに変換
 		Cv2.CvtColor(dst2, dst3, ColorConversionCodes.YUV2RGB);
@@ -751,7 +751,7 @@ public class PencilSketchFilter {
 
 
 	static public Mat PreAnime(Mat src, int thresh, int thresh1, int thresh2) {
-		Mat lab = new Mat();
+		Mat hueQuantized = new Mat();
 		Mat res1 = new Mat();
 		Mat res2 = new Mat();
 		Mat res3 = new Mat();
@@ -759,26 +759,26 @@ public class PencilSketchFilter {
 		Mat dst4 = new Mat();
 
 		Cv2.CvtColor(src, dst3, ColorConversionCodes.RGB2HSV);
-		Mat[] labPlanes = Cv2.Split(dst3);
+		Mat[] hsvPlanes = Cv2.Split(dst3);
 
 		// Dividing by 9 then multiplying back quantises hue into steps of 9, so small hue changes
 		// do not make edges.
-		labPlanes[0] = labPlanes[0].ConvertScaleAbs(1 / 9.0, 0);
-		labPlanes[0] = labPlanes[0].ConvertScaleAbs(9, 0);
-		Cv2.Merge(labPlanes, dst3);
-		Cv2.CvtColor(dst3, lab, ColorConversionCodes.HSV2RGB);
+		hsvPlanes[0] = hsvPlanes[0].ConvertScaleAbs(1 / 9.0, 0);
+		hsvPlanes[0] = hsvPlanes[0].ConvertScaleAbs(9, 0);
+		Cv2.Merge(hsvPlanes, dst3);
+		Cv2.CvtColor(dst3, hueQuantized, ColorConversionCodes.HSV2RGB);
 		// Same quantisation of saturation and value in steps of thresh; thresh must be non-zero or
 		// the scale is infinite.
-		labPlanes[1] = labPlanes[1].ConvertScaleAbs(1.0 / thresh, 0);
-		labPlanes[1] = labPlanes[1].ConvertScaleAbs(thresh, 0);
-		labPlanes[2] = labPlanes[2].ConvertScaleAbs(1.0 / thresh, 0);
-		labPlanes[2] = labPlanes[2].ConvertScaleAbs(thresh, 0);
-		res1 = labPlanes[0].Canny(thresh1, thresh2, 5);
-		res2 = labPlanes[1].Canny(thresh1, thresh2, 5);
-		res3 = labPlanes[2].Canny(thresh1, thresh2, 5);
+		hsvPlanes[1] = hsvPlanes[1].ConvertScaleAbs(1.0 / thresh, 0);
+		hsvPlanes[1] = hsvPlanes[1].ConvertScaleAbs(thresh, 0);
+		hsvPlanes[2] = hsvPlanes[2].ConvertScaleAbs(1.0 / thresh, 0);
+		hsvPlanes[2] = hsvPlanes[2].ConvertScaleAbs(thresh, 0);
+		res1 = hsvPlanes[0].Canny(thresh1, thresh2, 5);
+		res2 = hsvPlanes[1].Canny(thresh1, thresh2, 5);
+		res3 = hsvPlanes[2].Canny(thresh1, thresh2, 5);
 		Cv2.Add(res1, res2, res1);
 		Cv2.Add(res1, res3, res1);
-		res2 = lab.Canny(thresh1, thresh2, 5);
+		res2 = hueQuantized.Canny(thresh1, thresh2, 5);
 		// Edge map is the saturating sum of Canny on each quantised HSV plane plus Canny on the
 		// hue-quantised colour image.
 		Cv2.Add(res2, res1, dst4);
@@ -794,7 +794,7 @@ public class PencilSketchFilter {
 		Mat src = src_org.Clone();
 		Mat src2 = src_org.Clone();
 		Mat outline = new Mat();
-		Mat lab = new Mat();
+		Mat hsv = new Mat();
 		Mat edge = new Mat();
 		Mat edge1 = new Mat();
 		Mat edge2 = new Mat();
@@ -810,9 +810,9 @@ public class PencilSketchFilter {
 
 		src = src.GaussianBlur(new Size(3, 3), 1.5);
 
-		Cv2.CvtColor(src, lab, ColorConversionCodes.RGB2HSV);
-		Mat[] labPlanes = Cv2.Split(lab);
-		wide = labPlanes[2].Canny((double)thresh1, (double)thresh2, 5);
+		Cv2.CvtColor(src, hsv, ColorConversionCodes.RGB2HSV);
+		Mat[] hsvPlanes = Cv2.Split(hsv);
+		wide = hsvPlanes[2].Canny((double)thresh1, (double)thresh2, 5);
 
 		// Three thresholds 5 apart are run in parallel and summed so region borders from nearby
 		// quantisation levels all count as edges.
@@ -884,7 +884,7 @@ public class PencilSketchFilter {
 		edge1.Dispose();
 		edge2.Dispose();
 		outline.Dispose();
-		lab.Dispose();
+		hsv.Dispose();
 		src.Dispose();
 		src2.Dispose();
 		return cross;
@@ -911,8 +911,8 @@ public class PencilSketchFilter {
 		src = src.GaussianBlur(new Size(3, 3), 1.5);
 
 		Cv2.CvtColor(src, dst3, ColorConversionCodes.RGB2HSV);
-		Mat[] labPlanes = Cv2.Split(dst3);
-		wide = labPlanes[2].Canny((double)thresh1, (double)thresh2, 5);
+		Mat[] hsvPlanes = Cv2.Split(dst3);
+		wide = hsvPlanes[2].Canny((double)thresh1, (double)thresh2, 5);
 
 		edge = PreAnime(src, (int)thresh, (int)thresh1, (int)thresh2);
 		Cv2.BitwiseNot(edge, edge1);
