@@ -132,7 +132,7 @@ namespace Yz_ImageEffect
             Cv2.Resize(image, dst1, new OpenCvSharp.Size(_W, _H), 0, 0, InterpolationFlags.Cubic);
 
             Mat mask = tracker.NewMat();
-            switch ((int)ComboBox1.SelectedIndex)
+            switch (ComboBox1.SelectedIndex)
             {
                 case 0:
                 case 1:
@@ -161,14 +161,14 @@ namespace Yz_ImageEffect
             // The slider stores the gamma times 100, and the exponent is its inverse. Slider 100
             // gives gamma 1 and an identity table. Slider 30 gives gamma 3.33, so input 128 maps
             // to about 25, which darkens the midtones.
-            double gamma = 100 / (Slider_sg.Value);
+            double gamma = 100 / Slider_sg.Value;
             _LUT = new byte[256];
             // The table is rebuilt on every render because MakeSketch and the anime cases read
             // _LUT.
             for (int i = 0; i < 256; i++)
                 _LUT[i] = (byte)(Math.Pow(1.0 * i / 255.0, gamma) * 255.0);
 
-            switch ((int)ComboBox3.SelectedIndex)
+            switch (ComboBox3.SelectedIndex)
             {
                 case 0:
                     Cv2.MedianBlur(dst1, dst1, 3);
@@ -205,7 +205,7 @@ namespace Yz_ImageEffect
                     break;
             }
 
-            switch ((int)ComboBox4.SelectedIndex)
+            switch (ComboBox4.SelectedIndex)
             {
                 case 0:
                     // The order is fixed: resize, blur, sharpen, tone correction, then the effect,
@@ -238,7 +238,7 @@ namespace Yz_ImageEffect
                     break;
             }
 
-            switch ((int)ComboBox2.SelectedIndex)
+            switch (ComboBox2.SelectedIndex)
             {
                 //ヒストグラム平坦化
                 case 0:
@@ -259,7 +259,7 @@ namespace Yz_ImageEffect
             }
 
             Mat dst2 = tracker.NewMat();
-            switch ((int)ComboBox1.SelectedIndex)
+            switch (ComboBox1.SelectedIndex)
             {
                 case 0:
                     dst2 = tracker.T(MakeEdge(dst1, Slider_eth1.Value, Slider_eth2.Value));
@@ -301,7 +301,7 @@ namespace Yz_ImageEffect
                     // The three variants each clone dst1, so they read the shared input at the
                     // same time without writing to it. The ±5 threshold offsets are clamped to
                     // 0..255.
-                    System.Threading.Tasks.Parallel.Invoke(
+                    Parallel.Invoke(
                      () => {out1 = MakeAnime(dst1, Math.Max(0, opt1 - 5), opt2, opt3); },
                      () => {out2 = MakeAnime(dst1, Math.Min(255, opt1 + 5), opt2, opt3); },
                      () => {out3 = MakeAnime(dst1, opt1, opt2, opt3); }
@@ -340,7 +340,7 @@ namespace Yz_ImageEffect
                     break;
             }
 
-            switch ((int)ComboBox1.SelectedIndex)
+            switch (ComboBox1.SelectedIndex)
             {
                 case 0:
                 case 1:
@@ -458,7 +458,7 @@ namespace Yz_ImageEffect
             int tpict_height;
             int tpict_width;
 
-            switch ((int)ComboBox1.SelectedIndex)
+            switch (ComboBox1.SelectedIndex)
             {
                 case 2:
                     //トーン定規的
@@ -523,26 +523,26 @@ namespace Yz_ImageEffect
         /// </summary>
         public Mat Autolevel3(Mat dst)
         {
-            Mat HSV = new Mat();
+            Mat YUV = new Mat();
             Mat dst1 = new Mat();
 
             // 画像をYUVに変換
-            Cv2.CvtColor(dst, HSV, ColorConversionCodes.RGB2YUV);
+            Cv2.CvtColor(dst, YUV, ColorConversionCodes.RGB2YUV);
 
             // 輝度を平坦化
-            Mat[] mv = Cv2.Split(HSV);
+            Mat[] mv = Cv2.Split(YUV);
             Cv2.EqualizeHist(mv[0], mv[0]);
-            Cv2.Merge(mv, HSV);
+            Cv2.Merge(mv, YUV);
 
             // RGBに戻す
-            Cv2.CvtColor(HSV, dst1, ColorConversionCodes.YUV2RGB);
+            Cv2.CvtColor(YUV, dst1, ColorConversionCodes.YUV2RGB);
 
             // 元画像と半々で合成
-            Cv2.AddWeighted(dst, 0.5, dst1, 0.5, 1.0, HSV);
+            Cv2.AddWeighted(dst, 0.5, dst1, 0.5, 1.0, YUV);
             dst1.Dispose();
             foreach (Mat m in mv)
                 m.Dispose();
-            return(HSV);
+            return(YUV);
         }
 
         /// <summary>
@@ -552,18 +552,18 @@ namespace Yz_ImageEffect
         /// </summary>
         public Mat Autolevel(Mat dst)
         {
-            Mat HSV = new Mat();
+            Mat YUV = new Mat();
             Mat dst1 =new Mat();
 
             // 画像をYUVに変換
-            Cv2.CvtColor(dst, HSV, ColorConversionCodes.RGB2YUV);
+            Cv2.CvtColor(dst, YUV, ColorConversionCodes.RGB2YUV);
 
             // 輝度をコントラスト調整
-            Mat[] mv = Cv2.Split(HSV);
+            Mat[] mv = Cv2.Split(YUV);
             Mat hist = new Mat();
             // new int[1] is {0}, so the histogram counts only channel 0 of the YUV image, which is
             // luminance.
-            Cv2.CalcHist(new Mat[] { HSV }, new int[1], null,hist, 1, new int[] { 256 }, new[] { new Rangef(0, 256) }, true, false);
+            Cv2.CalcHist(new Mat[] { YUV }, new int[1], null,hist, 1, new int[] { 256 }, new[] { new Rangef(0, 256) }, true, false);
 
             int untrimmed_min_index = 256;
             int untrimmed_max_index = -1;
@@ -593,11 +593,11 @@ namespace Yz_ImageEffect
             // each step to 0..255.
             Cv2.ConvertScaleAbs(mv[0], mv[0], 1, -untrimmed_min_index);
             Cv2.ConvertScaleAbs(mv[0], mv[0], normalization_ratio, 0);
-            Cv2.Merge(mv, HSV);
+            Cv2.Merge(mv, YUV);
 
             // RGBに戻す
-            Cv2.CvtColor(HSV, dst1, ColorConversionCodes.YUV2RGB);
-            HSV.Dispose();
+            Cv2.CvtColor(YUV, dst1, ColorConversionCodes.YUV2RGB);
+            YUV.Dispose();
             hist.Dispose();
             foreach (Mat m in mv)
                 m.Dispose();
@@ -612,20 +612,20 @@ namespace Yz_ImageEffect
         /// </summary>
         public Mat Autolevel2(Mat dst, int w, int h)
         {
-            Mat HSV = new Mat();
+            Mat YUV = new Mat();
             Mat dst1 = new Mat();
 
             long thresh = (long)((double)w * (double)h * 0.02); //閾値
             long sum_pix = 0; //要素数
 
             // 画像をYUVに変換
-            Cv2.CvtColor(dst, HSV, ColorConversionCodes.RGB2YUV);
+            Cv2.CvtColor(dst, YUV, ColorConversionCodes.RGB2YUV);
 
             // 輝度をコントラスト調整
-            Mat[] mv = Cv2.Split(HSV);
+            Mat[] mv = Cv2.Split(YUV);
             Mat hist = new Mat();
             // The histogram covers channel 0 (Y) only.
-            Cv2.CalcHist(new Mat[] { HSV }, new int[1], null, hist, 1, new int[] { 256 }, new[] { new Rangef(0, 256) }, true, false);
+            Cv2.CalcHist(new Mat[] { YUV }, new int[1], null, hist, 1, new int[] { 256 }, new[] { new Rangef(0, 256) }, true, false);
 
             int untrimmed_min_index = 256; //トリミング前ヒストグラムの下端
             int untrimmed_max_index = -1;  //トリミング前ヒストグラムの上端
@@ -657,11 +657,11 @@ namespace Yz_ImageEffect
 
             Cv2.ConvertScaleAbs(mv[0], mv[0], 1, -untrimmed_min_index);
             Cv2.ConvertScaleAbs(mv[0], mv[0], normalization_ratio, 0);
-            Cv2.Merge(mv, HSV);
+            Cv2.Merge(mv, YUV);
 
             // RGBに戻す
-            Cv2.CvtColor(HSV, dst1, ColorConversionCodes.YUV2RGB);
-            HSV.Dispose();
+            Cv2.CvtColor(YUV, dst1, ColorConversionCodes.YUV2RGB);
+            YUV.Dispose();
             hist.Dispose();
             foreach (Mat m in mv)
                 m.Dispose();
@@ -672,23 +672,23 @@ namespace Yz_ImageEffect
 
         public Mat Autolevel4(Mat dst)
         {
-            Mat HSV = new Mat();
+            Mat YUV = new Mat();
             Mat dst1 = new Mat();
 
             // 画像をYUVに変換
-            Cv2.CvtColor(dst, HSV, ColorConversionCodes.RGB2YUV);
+            Cv2.CvtColor(dst, YUV, ColorConversionCodes.RGB2YUV);
 
             // 輝度をコントラスト調整
-            Mat[] mv = Cv2.Split(HSV);
+            Mat[] mv = Cv2.Split(YUV);
             // CLAHE with the library defaults, applied to luminance only so that hue is kept.
-            OpenCvSharp.CLAHE clehe = OpenCvSharp.CLAHE.Create();
-            clehe.Apply(mv[0], mv[0]);
-            Cv2.Merge(mv, HSV);
+            CLAHE clahe = CLAHE.Create();
+            clahe.Apply(mv[0], mv[0]);
+            Cv2.Merge(mv, YUV);
 
             // RGBに戻す
-            Cv2.CvtColor(HSV, dst1, ColorConversionCodes.YUV2RGB);
-            HSV.Dispose();
-            clehe.Dispose();
+            Cv2.CvtColor(YUV, dst1, ColorConversionCodes.YUV2RGB);
+            YUV.Dispose();
+            clahe.Dispose();
             foreach (Mat m in mv)
                 m.Dispose();
 
@@ -982,7 +982,6 @@ namespace Yz_ImageEffect
         public Mat PreAnime(Mat src, double thresh, double thresh1, double thresh2)
         {
             // 画像をHSVに変換
-            Mat HSV = new Mat();
             Mat dst1 = new Mat();
             Mat dst2 = new Mat();
             Mat dst3 = new Mat();
@@ -1016,7 +1015,6 @@ namespace Yz_ImageEffect
             dst4 = src.Canny(thresh1, thresh2, 5);
 
             Cv2.Add(dst4, dst3, dst6);
-            HSV.Dispose();
             dst1.Dispose();
             dst3.Dispose();
             dst4.Dispose();
@@ -1059,7 +1057,7 @@ namespace Yz_ImageEffect
 
             // This sums line images at thresh-5, thresh and thresh+5, so edges that appear at any
             // nearby band level are kept.
-            System.Threading.Tasks.Parallel.Invoke(
+            Parallel.Invoke(
                 () => { edge = PreAnime(src, thresh, thresh1, thresh2);},
                 () => { edge1 = PreAnime(src, Math.Max(0,thresh-5), thresh1, thresh2); },
                 () => { edge2 = PreAnime(src, Math.Min(255, thresh + 5), thresh1, thresh2); }
@@ -1162,7 +1160,6 @@ namespace Yz_ImageEffect
 
             Mat color = new Mat();
             Mat edge = new Mat();
-            Mat edge1 = new Mat();
             Mat dst = new Mat();
             Mat dst1 = new Mat();
             Mat dst2 = new Mat();
@@ -1232,8 +1229,6 @@ namespace Yz_ImageEffect
             color = null;
             edge.Dispose();
             edge = null;
-            edge1.Dispose();
-            edge1 = null;
             dst1.Dispose();
             dst1 = null;
             dst2.Dispose();
@@ -1307,7 +1302,7 @@ namespace Yz_ImageEffect
 
         private void ComboBox1_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            switch((int)ComboBox1.SelectedIndex)
+            switch(ComboBox1.SelectedIndex)
             {
                 // Each case enables only the sliders that its effect reads and resets their
                 // defaults. Once an image is loaded, those Value changes fire Slider_ValueChanged
