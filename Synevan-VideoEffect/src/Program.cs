@@ -31,7 +31,7 @@ public class PencilSketchFilter {
 	static public int Main(string[] args) {
 		Mat back = new Mat();
 		Mat background = null;
-		Mat test = null;
+		Mat frame = null;
 		Mat src = new Mat();
 		Mat edge = new Mat();
 		Mat dst = new Mat();
@@ -474,17 +474,17 @@ public class PencilSketchFilter {
 						fadeV = 0;
 					}
 
-					test = back.Clone();
-					test[videoArea] = dst;
+					frame = back.Clone();
+					frame[videoArea] = dst;
 					if(opt.outputStdout != true) {
-						scene.Image = test;
+						scene.Image = frame;
 						System.Windows.Forms.Application.DoEvents();
 						Cv2.WaitKey(1);
 					} else {
 						// Writes the full composed background, not only the video area, as raw frames
 						// of backWidth*backHeight*3 bytes.
 						byte[] outFrame = new byte[backWidth*backHeight*3];
-						Marshal.Copy(test.Data, outFrame, 0, outFrame.Length);
+						Marshal.Copy(frame.Data, outFrame, 0, outFrame.Length);
 						outStream.Write(outFrame, 0, outFrame.Length);
 					}
 
@@ -498,7 +498,7 @@ public class PencilSketchFilter {
 		if(opt.outputStdout != true) scene.Close();
 		dots2.Dispose();
 		dots.Dispose();
-		if(test!=null)test.Dispose();
+		if(frame!=null)frame.Dispose();
 		others.Dispose();
 		if(background!=null)background.Dispose();
 		back.Dispose();

@@ -106,7 +106,7 @@ namespace Yz_ImageEffect
         //SaveFileDialogの作成
         public System.Windows.Forms.SaveFileDialog SaveFileDialog(String Text, String Filter, String InitialDirectory, String Filename)
         {
-            var cofd = new System.Windows.Forms.SaveFileDialog()
+            var csfd = new System.Windows.Forms.SaveFileDialog()
             {
                 Title = Text,
                 Filter = Filter,
@@ -115,7 +115,7 @@ namespace Yz_ImageEffect
             };
 
 
-            return cofd;
+            return csfd;
         }
 
         private void ShowImage(Mat image, bool isSave = false, string outPath = "")
